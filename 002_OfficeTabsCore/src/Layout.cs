@@ -67,12 +67,10 @@ public static class Layout
     {
         var (u, v, w, h) = Unit(t);
         int aw = area.Right - area.Left, ah = area.Bottom - area.Top;
-        // Each edge rounds separately, so adjacent tiles can differ by a pixel. Example: width
-        // 1000 gives thirds at 0, 333, 667.
+        // Each edge rounds from the area on its own, so adjacent tiles share their edge and the
+        // far tiles end on the area's edge. Example: width 1000 gives thirds at 0, 333, 667, 1000.
         int left = area.Left + (int)Math.Round(u * aw);
         int top = area.Top + (int)Math.Round(v * ah);
-        // Right is left plus rounded width, so Right and RightThird may end a pixel short of
-        // area.Right.
-        return (left, top, left + (int)Math.Round(w * aw), top + (int)Math.Round(h * ah));
+        return (left, top, area.Left + (int)Math.Round((u + w) * aw), area.Top + (int)Math.Round((v + h) * ah));
     }
 }
