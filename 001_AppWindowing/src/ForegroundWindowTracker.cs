@@ -332,9 +332,9 @@ internal sealed class ForegroundWindowTracker
         // positions, and new ones are appended in Z-order. This keeps tabs from reshuffling
         // whenever focus changes.
         trackedWindows = orderedCandidates;
-        // The foreground window is preferred. Otherwise the first entry whose IsVisible() is false
-        // is chosen, so SelectedWindow may be null even when tabs exist.
-        WindowEntry? selected = orderedCandidates.FirstOrDefault(window => window.Handle() == foregroundHandle) ?? orderedCandidates.FirstOrDefault(window => !window.IsVisible());
+        // The foreground window is preferred. Otherwise the first visible entry is chosen, so
+        // SelectedWindow is null only when no tab is visible.
+        WindowEntry? selected = orderedCandidates.FirstOrDefault(window => window.Handle() == foregroundHandle) ?? orderedCandidates.FirstOrDefault(window => window.IsVisible());
         SelectedWindow = selected;
         if (DebugLogging)
         {
