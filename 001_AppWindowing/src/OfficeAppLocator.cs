@@ -183,7 +183,7 @@ internal static class OfficeAppLocator
 				if (!HasFullName(doc)) continue;
 
 				// With unsavedOnly set, documents already marked saved are left alone.
-				if (unsavedOnly && (bool)doc.Saved) continue;
+				if (unsavedOnly && Convert.ToBoolean(doc.Saved)) continue;
 
 				doc.Activate();
 				n++;
@@ -229,11 +229,13 @@ internal static class OfficeAppLocator
 
 			if (key == StringTable.GetText14())
 			{
-				app.Presentations.Save();
+				foreach (dynamic presentation in EnumerateCollection(app.Presentations))
+					presentation.Save();
 			}
 			else if (key == StringTable.GetText15())
 			{
-				app.Workbooks.Save();
+				foreach (dynamic workbook in EnumerateCollection(app.Workbooks))
+					workbook.Save();
 			}
 			else if (key == StringTable.GetText16())
 			{
