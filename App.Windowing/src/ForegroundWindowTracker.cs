@@ -334,8 +334,7 @@ internal sealed class ForegroundWindowTracker
         trackedWindows = orderedCandidates;
         // The foreground window is preferred. Otherwise the first visible entry is chosen, so
         // SelectedWindow is null only when no tab is visible.
-        WindowEntry? selected = orderedCandidates.FirstOrDefault(window => window.Handle() == foregroundHandle) ?? orderedCandidates.FirstOrDefault(window => window.IsVisible());
-        SelectedWindow = selected;
+        SelectedWindow = orderedCandidates.FirstOrDefault(window => window.Handle() == foregroundHandle) ?? orderedCandidates.FirstOrDefault(window => window.IsVisible());
         if (DebugLogging)
         {
             Log.Write($"{StringTable.GetText203()}{trackedApp.Key}{StringTable.GetText13()}{orderedCandidates.Count}{StringTable.GetText204()}{SelectedWindow?.Title()}{StringTable.GetText145()}{SelectedWindow?.Bounds()}{StringTable.GetText205()}{SelectedWindow?.IsVisible()}{StringTable.GetText206()}{SelectedWindow?.IsMaximized()}");

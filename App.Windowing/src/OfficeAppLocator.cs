@@ -59,15 +59,13 @@ internal static class OfficeAppLocator
 	                                                      OfficeApp office)
 	{
 		// Unknown keys yield an empty sequence rather than an error.
-		dynamic documents = office.Key switch
+		return office.Key switch
 		{
 			var key when key == StringTable.GetText14() => EnumerateCollection(app.Presentations),
 			var key when key == StringTable.GetText15() => EnumerateCollection(app.Workbooks),
 			var key when key == StringTable.GetText16() => EnumerateCollection(app.Documents),
 			_                                             => Enumerable.Empty<object>()
 		};
-
-		return documents;
 	}
 
 	/// <summary>
@@ -281,10 +279,7 @@ internal static class OfficeAppLocator
 			{
 				if (!HasFullName(doc) || !string.Equals((string)doc.FullName, path, StringComparison.OrdinalIgnoreCase)) continue;
 
-				if (office.Key == StringTable.GetText14())
-					doc.SaveAs(target);
-				else
-					doc.SaveAs(target);
+				doc.SaveAs(target);
 
 				// The original is deleted only after the new file is confirmed on disk. If SaveAs
 				// produced nothing, the old file stays and the caller gets null.
